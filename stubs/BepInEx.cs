@@ -63,7 +63,7 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        public string Section, Key;
+        public string Key;
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -99,7 +99,7 @@ namespace BepInEx.Configuration
             if (entries.TryGetValue(id, out ConfigEntryBase bound))
                 return (ConfigEntry<T>)bound;
             T value = saved.TryGetValue(id, out string text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
-            ConfigEntry<T> entry = new ConfigEntry<T> { Section = section, Key = key, Value = value };
+            ConfigEntry<T> entry = new ConfigEntry<T> { Key = key, Value = value };
             entries[id] = entry;
             return entry;
         }

@@ -141,7 +141,7 @@ public class ZNetView : MonoBehaviour
 public class ZNetScene
 {
     // The peer that fires the hook here, and the one whose view CreateObject plays.
-    public const long LocalPeer = 1, OtherPeer = 2;
+    internal const long LocalPeer = 1, OtherPeer = 2;
     public static ZNetScene instance = new ZNetScene();
     internal readonly Dictionary<ZDOID, GameObject> instances = new Dictionary<ZDOID, GameObject>();
 

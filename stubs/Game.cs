@@ -57,6 +57,7 @@ public class GrapplingPoint : MonoBehaviour
     public float m_pullFraction = 0.25f;
     private Character m_owner;
 
+    // Declared on this class, as in the game, so that patches find it by name.
     private void Awake()
     {
     }

@@ -211,14 +211,14 @@ namespace EnemyGrapple
             if (targetId.IsNone() || ZNetScene.instance == null)
                 return false;
 
-            GameObject gameObject = ZNetScene.instance.FindInstance(targetId);
-            if (gameObject == null)
+            GameObject targetObject = ZNetScene.instance.FindInstance(targetId);
+            if (targetObject == null)
                 return false;
 
             // The character may be null if the object has no Character component, and Follow then
             // breaks the grapple.
-            targetCharacter = gameObject.GetComponent<Character>();
-            target = gameObject.transform;
+            targetCharacter = targetObject.GetComponent<Character>();
+            target = targetObject.transform;
             return true;
         }
 
